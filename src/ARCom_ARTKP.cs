@@ -28,6 +28,7 @@ namespace ARSS.Components
             // before the action marker ids or camera alignment are set.
             if (ArManWrap.ARTKPInitMulti(ptr, CAMERA_CALIBRATION_PATH, configPath, 1, 2000) != 0)
             {
+                ArManWrap.ARTKPCleanup(ptr);
                 throw new Exception("Tracker initialization failed.");
             }
 
@@ -57,7 +58,15 @@ namespace ARSS.Components
                 pixelFmt = (int)ArManWrap.ARPixelFormat.RGB555;
             }
             InitTracker(ref this.boardTracker, boardCfg, vidWidth, vidHeight, pixelFmt);
-            InitTracker(ref this.actionTracker, actionCfg, vidWidth, vidHeight, pixelFmt);
+            try
+            {
+                InitTracker(ref this.actionTracker, actionCfg, vidWidth, vidHeight, pixelFmt);
+            }
+            catch
+            {
+                ArManWrap.ARTKPCleanup(this.boardTracker);
+                throw;
+            }
 
 
             // make sure to get action marker IDs
@@ -166,6 +175,8 @@ namespace ARSS.Components
             // A new delegate over the same method and instance compares equal, so it removes the
             // one subscribed in Init.
             co.UnSubscribeCameraUpdateHandler(new Coordinator.CameraUpdateHandler(this.OnCameraUpdate));
+            ArManWrap.ARTKPCleanup(this.boardTracker);
+            ArManWrap.ARTKPCleanup(this.actionTracker);
         }
     }
 }

@@ -1,5 +1,4 @@
-// Stand-in for the ARToolKitPlus tracker's managed wrapper, with the members that src/ calls only:
-// it finds upright square mono markers in the frames that it is given.
+// Stand-in for the ARToolKitPlus tracker's managed wrapper: finds upright square mono markers in frames.
 namespace ARTKPManagedWrapper
 {
     using System;
@@ -51,7 +50,7 @@ namespace ARTKPManagedWrapper
         {
             public int Width;
             public int Height;
-            public int PixelSize = 3;
+            public int PixelSize;
             public float[] Cal;
             public float[] Projection;
             public List<string[]> Patterns = new List<string[]>();
@@ -85,11 +84,11 @@ namespace ARTKPManagedWrapper
             Tracker t = Get(ptr);
             try
             {
-                // under the header: xsize ysize cx cy fx fy, then the distortion terms
+                // line 2: xsize ysize cx cy fx fy, then the distortion terms
                 float[] c = t.Cal = Numbers(File.ReadAllLines(calPath)[1].Split(' '));
                 t.Projection = new float[] { 2 * c[4] / c[0], 0, 0, 0, 0, 2 * c[5] / c[1], 0, 0, 2 * c[2] / c[0] - 1, 2 * c[3] / c[1] - 1,
                     (far + near) / (far - near), 1, 0, 0, -2 * far * near / (far - near), 0 };
-                // count, then per marker (its patt_id is its index): pattern, width, centre x y, 3x4 place
+                // count, then per marker (patt_id: its index): pattern, width, centre x y, 3x4 place
                 string[] words = t.Words = Regex.Split(Regex.Replace(File.ReadAllText(configPath), "#.*", "").Trim(), @"\s+");
                 int count = int.Parse(words[0]);
                 int head = Marshal.SizeOf<ARMultiMarkerInfoT>();
@@ -108,7 +107,13 @@ namespace ARTKPManagedWrapper
             }
         }
 
-        // One way of tracking only (mono patterns, mean threshold, no distortion): these change nothing.
+        public static void ARTKPCleanup(IntPtr ptr)
+        {
+            Marshal.FreeHGlobal(Get(ptr).Config);
+            GCHandle.FromIntPtr(ptr).Free();
+        }
+
+        // One way of tracking (mono patterns, mean threshold, no distortion): these change nothing.
         public static void ARTKPSetMarkerMode(IntPtr ptr, int mode)
         {
         }
@@ -155,13 +160,13 @@ namespace ARTKPManagedWrapper
             {
                 for (int x = 0; x < t.Width; ++x)
                 {
-                    // a square's top-left corner; its side is the dark run along its top edge
+                    // a square's top-left corner; its side is the dark run along its top
                     if (!dark(x, y) || y > 0 && dark(x, y - 1) || x > 0 && dark(x - 1, y))
                     {
                         continue;
                     }
                     int side = Enumerable.Range(x, t.Width - x).TakeWhile(i => dark(i, y)).Count();
-                    // each of the pattern's 8x8 cells (1 dark) against the pixel at its centre
+                    // each 8x8 pattern cell (1 dark) against the pixel at its centre
                     int id = y + side > t.Height ? -1 : t.Patterns.FindIndex(rows => Enumerable.Range(0, 64).All(
                         k => dark(x + (k % 8 * 2 + 1) * side / 16, y + (k / 8 * 2 + 1) * side / 16) == (rows[k / 8][k % 8] == '1')));
                     if (id >= 0)
@@ -173,7 +178,6 @@ namespace ARTKPManagedWrapper
             return t.Found.Count;
         }
 
-        // A detected marker's handle is its index.
         public static IntPtr ARTKPGetDetectedMarker(IntPtr ptr, int i)
         {
             return (IntPtr)i;
@@ -184,7 +188,7 @@ namespace ARTKPManagedWrapper
             return Get(ptr).Found[i];
         }
 
-        // Upright markers: the rotation is the identity, and the distance follows from the side.
+        // Upright markers: the rotation is the identity; the distance follows from the side.
         public static void ARTKPGetTransMat(IntPtr ptr, IntPtr marker, float[] center, float width, float[] m)
         {
             float[] c = Get(ptr).Cal;

@@ -51,13 +51,7 @@ namespace ARSS.Tests
         [Fact]
         public void Rgb555CameraTracksTheSame()
         {
-            byte[] rgb555 = new byte[this.frame.Length / 3 * 2];
-            for (int i = 0; i < rgb555.Length; ++i)
-            {
-                int j = i / 2 * 3;
-                rgb555[i] = (byte)((this.frame[j + 2] >> 3 << 10 | this.frame[j + 1] >> 3 << 5 | this.frame[j] >> 3) >> i % 2 * 8);
-            }
-            Assert.Equal(Tracked, this.Track(rgb555, PixelFormat.Format16bppRgb555));
+            Assert.Equal(Tracked, this.Track(File.ReadAllBytes("frames/board555.raw"), PixelFormat.Format16bppRgb555));
         }
     }
 }

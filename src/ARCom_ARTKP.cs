@@ -97,7 +97,7 @@ namespace ARSS.Components
             ArManWrap.ARTKPGetProjectionMatrix(this.boardTracker, sourcef);
             double[] cameraProj = new double[16];
             for (int i = 0; i < 16; ++i)
-                cameraProj[i] = (double)sourcef[i];
+                cameraProj[i] = sourcef[i];
             co.AlignCamera(cameraProj);
 
             // register callback function to coordinator
@@ -123,7 +123,7 @@ namespace ARSS.Components
             
             for (i = 0; i < 16; ++i)
             {
-                transMatD[i] = (double)transMatF[i];
+                transMatD[i] = transMatF[i];
             }
 
             ARMarker result = new ARMarker();

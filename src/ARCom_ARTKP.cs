@@ -85,9 +85,8 @@ namespace ARSS.Components
                         markerPtr, typeof(ArManWrap.ARMultiEachMarkerInfoT));
                 this.actionMarkerIDs.Add(marker.patt_id);
                 // Steps through the native marker array by the managed struct size, so the struct
-                // layout must match the native one; the pointer is cast through long, which holds
-                // 64-bit addresses.
-                markerPtr = (IntPtr)((long)markerPtr + System.Runtime.InteropServices.Marshal.SizeOf(marker));
+                // layout must match the native one.
+                markerPtr += System.Runtime.InteropServices.Marshal.SizeOf(marker);
             }
 
             float[] sourcef = new float[16];
